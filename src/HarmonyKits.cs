@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml.Serialization;
-using Facepunch;
-using Harmony;
+using HarmonyLib;
 using Network;
 using UnityEngine;
 
