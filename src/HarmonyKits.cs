@@ -70,6 +70,7 @@ namespace HarmonyKits
     public class ItemDetails
     {
         public bool ItemBluePrint = false;
+        public int ItemBluePrintTarget = 0;
         public string ItemName = "";
         public List<ItemModz> ItemMods = new List<ItemModz>();
         public string ItemText = "";
@@ -243,6 +244,8 @@ namespace HarmonyKits
                 return;
             item.condition = itemdetails.ItemConditon;
             item.text = itemdetails.ItemText;
+            if (itemdetails.ItemBluePrint)
+                item.blueprintTarget = itemdetails.ItemBluePrintTarget;
             if (itemdetails.ItemMods != null && itemdetails.ItemMods.Count != 0)
             {
                 foreach (var Mod in itemdetails.ItemMods)
@@ -448,6 +451,7 @@ namespace HarmonyKits
             if (item.IsBlueprint())
             {
                 itemDetails.ItemBluePrint = true;
+                itemDetails.ItemBluePrintTarget = item.blueprintTarget;
             }
             if (item.GetHeldEntity() != null)
             {

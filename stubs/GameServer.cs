@@ -145,11 +145,12 @@ public class Item
     public InstanceData instanceData;
     public BaseNetworkable heldEntity;
     public ItemContainer parent;
+    // The id of the item a blueprint teaches; 0 for an item that is no blueprint.
+    public int blueprintTarget;
 
-    // The stand-in has no blueprint items.
     public bool IsBlueprint()
     {
-        return false;
+        return blueprintTarget != 0;
     }
 
     public BaseNetworkable GetHeldEntity()
@@ -192,6 +193,7 @@ public static class ItemManager
         new ItemDefinition { shortname = "cassette", subEntity = () => new Cassette() },
         new ItemDefinition { shortname = "hoodie" },
         new ItemDefinition { shortname = "wood" },
+        new ItemDefinition { shortname = "blueprintbase" },
     };
 
     public static ItemDefinition FindItemDefinition(string shortname)

@@ -176,6 +176,7 @@ public class KitTests : IClassFixture<Server>
         Item cassette = Give(admin.inventory.containerMain, "cassette");
         Cassette tape = (Cassette)BaseNetworkable.serverEntities.Find(cassette.instanceData.subEntity);
         tape.SetAudioId(FileStorage.server.Store(new byte[] { 4, 5 }, FileStorage.Type.ogg, tape.net.ID), 9);
+        Give(admin.inventory.containerMain, "blueprintbase").blueprintTarget = 3;
         Item hoodie = Give(admin.inventory.containerWear, "hoodie");
         hoodie.skin = 42;
         hoodie.text = "mine";
@@ -199,6 +200,7 @@ public class KitTests : IClassFixture<Server>
         Assert.NotEqual(tape.net.ID, newTape.net.ID);
         Assert.Equal(9uL, newTape.CreatorSteamId);
         Assert.Equal(new byte[] { 4, 5 }, FileStorage.server.Get(newTape.AudioId, FileStorage.Type.ogg, newTape.net.ID));
+        Assert.Equal(3, admin.inventory.containerMain.itemList[2].blueprintTarget);
         hoodie = admin.inventory.containerWear.itemList[0];
         Assert.Equal((42uL, "mine", 50f), (hoodie.skin, hoodie.text, hoodie.condition));
     }
