@@ -44,7 +44,7 @@ namespace HarmonyKits
     /// string.
     /// </summary>
     [HarmonyPatch(typeof(ConsoleSystem), "Run", new Type[] { typeof(ConsoleSystem.Option), typeof(string), typeof(object[])})]
-    class ConsoleSystem_BuildCommand
+    class ConsoleSystem_Run
     {
         [HarmonyPrefix]
         static bool Prefix(ConsoleSystem.Option options, string strCommand, params object[] args)
