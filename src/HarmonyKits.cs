@@ -250,12 +250,12 @@ namespace HarmonyKits
             {
                 foreach (var Mod in itemdetails.ItemMods)
                 {
-                    Item item_1 = ItemManager.CreateByName(Mod.ItemName, Mod.ItemAmount, 0uL);
+                    Item modItem = ItemManager.CreateByName(Mod.ItemName, Mod.ItemAmount, 0UL);
                     // A mod that will not move into the item's contents is added to the list
                     // directly, so no saved attachment is dropped.
-                    if (item_1 != null && !item_1.MoveToContainer(item.contents, -1, true, false))
+                    if (modItem != null && !modItem.MoveToContainer(item.contents, -1, true, false))
                     {
-                        item.contents.itemList.Add(item_1);
+                        item.contents.itemList.Add(modItem);
                     }
                 }
             }
