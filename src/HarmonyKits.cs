@@ -138,7 +138,7 @@ namespace HarmonyKits
                     }
                     return false;
                 }
-                else if ((message.StartsWith("/copykit")))
+                else if (message.StartsWith("/copykit"))
                 {
                     string[] ArgList = message.Split(' ');
                     // "/copykit <player> <kit>" saves the target's current inventory under the kit
@@ -157,7 +157,7 @@ namespace HarmonyKits
                     }
                     return false;
                 }
-                else if ((message.StartsWith("/clearkit")))
+                else if (message.StartsWith("/clearkit"))
                 {
                     string[] ArgList = message.Split(' ');
                     // With a player name the target is stripped; with any other argument count the
@@ -479,7 +479,7 @@ namespace HarmonyKits
             itemDetails.ItemConditon = item.condition;
             itemDetails.ItemQuanity = item.amount;
             itemDetails.Data = GetExtraItemData(item);
-            return (itemDetails);
+            return itemDetails;
         }
         /// <summary>
         /// Returns null for null input or on any serialiser exception, which is logged.
@@ -517,7 +517,7 @@ namespace HarmonyKits
                 using (MemoryStream memoryStream = new MemoryStream(bytes))
                 {
                     XmlSerializer xmlSerializer = new XmlSerializer(typeof(T));
-                    result = (T)((object)xmlSerializer.Deserialize(memoryStream));
+                    result = (T)xmlSerializer.Deserialize(memoryStream);
                 }
             }
             catch (Exception ex)
