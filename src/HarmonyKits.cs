@@ -20,7 +20,7 @@ namespace HarmonyKits
         private static bool Prefix()
         {
             main.codebase = new main();
-            UnityEngine.Debug.LogWarning($"[Harmony] Loaded: HarmonyKits {System.Reflection.Assembly.GetExecutingAssembly().GetName().Version} by bralavia");
+            Debug.LogWarning($"[Harmony] Loaded: HarmonyKits {System.Reflection.Assembly.GetExecutingAssembly().GetName().Version} by bralavia");
             // Returning true lets the game's own StartupShared run after this prefix.
             return true;
         }
@@ -32,7 +32,7 @@ namespace HarmonyKits
         [HarmonyPostfix]
         static void Postfix(BasePlayer __instance)
         {
-            if (System.IO.File.Exists("HarmonyConfig" + Path.DirectorySeparatorChar + "Kits" + Path.DirectorySeparatorChar + "AutoKit.xml"))
+            if (File.Exists("HarmonyConfig" + Path.DirectorySeparatorChar + "Kits" + Path.DirectorySeparatorChar + "AutoKit.xml"))
             {
                     __instance.inventory.Strip();
                     main.codebase.LoadKit(__instance, "AutoKit", true);
