@@ -484,9 +484,9 @@ namespace HarmonyKits
         /// <summary>
         /// Returns null for null input or on any serialiser exception, which is logged.
         /// </summary>
-        public byte[] SerilisePlugin<T>(T stream)
+        public byte[] SerilisePlugin<T>(T value)
         {
-            if (stream == null)
+            if (value == null)
                 return null;
             byte[] result;
             try
@@ -494,7 +494,7 @@ namespace HarmonyKits
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
                     XmlSerializer xmlSerializer = new XmlSerializer(typeof(T));
-                    xmlSerializer.Serialize(memoryStream, stream);
+                    xmlSerializer.Serialize(memoryStream, value);
                     result = memoryStream.ToArray();
                 }
             }
